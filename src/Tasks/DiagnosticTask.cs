@@ -8,7 +8,6 @@ using Braroro.Elvovia.TC.Libs.Abstractions.Clock;
 using Braroro.Elvovia.TC.Libs.Abstractions.Config;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
-using Braroro.Elvovia.TC.Libs.Abstractions.StandardEventArgs;
 using Braroro.Elvovia.TC.Libs.Abstractions.Tasks;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.Messaging;
