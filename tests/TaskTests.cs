@@ -34,6 +34,7 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Tests
                 ["MessageBroker:Path"] = Queues,
                 ["StatusMap:sys:A"] = "uid-A",
                 ["StatusMap:sys:B"] = "uid-B",
+                ["StatusMap:sys:C"] = "uid-C",
             }).Build();
             serviceConfig = new ServiceConfig { RootPath = Sites, IdsToManage = new[] { "A", "B", "C", "D" }, SystemUid = "sys" };
         }
@@ -66,7 +67,7 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Tests
             }
 
             var status = Assert.Single(Items(queue, 0));
-            Assert.Equal("site2", (string)status["AssociatedAsset"]);
+            Assert.Equal("uid-site2", (string)status["AssociatedAsset"]);
             Assert.Equal(0, (int)status["Status"]);
         }
 
@@ -93,7 +94,7 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Tests
             var statuses = await Tick(Diagnostics(true, Hour), "diagnostics");
 
             Assert.Equal(
-                new[] { "C:0", "uid-B:2" },
+                new[] { "uid-B:2", "uid-C:0" },
                 statuses.Select(x => $"{x["AssociatedAsset"]}:{x["Status"]}").OrderBy(x => x));
         }
 

@@ -92,6 +92,13 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Tasks
                     return null;
                 }
 
+                var uid = statusMap.GetUid(id, serviceConfig.SystemUid);
+                if (uid == null)
+                {
+                    Logger.Warn("Uid not found id=" + id + " path=" + path);
+                    return null;
+                }
+
                 var fileName = path.GetFiles().FirstOrDefault(x => x.Contains(config.FileName));
                 if (string.IsNullOrEmpty(fileName))
                 {
@@ -99,20 +106,13 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Tasks
                     return new DiagnosticStatus
                     {
                         LastUpdateTime = Clock.Now.ToLocalTime(),
-                        AssociatedAsset = id,
+                        AssociatedAsset = uid,
                         Status = 0,
                         StatusTime = Clock.Now.ToLocalTime()
                     };
                 }
 
                 var lastWriteTime = File.GetLastWriteTime(fileName);
-
-                var uid = statusMap.GetUid(id, serviceConfig.SystemUid);
-                if (uid == null)
-                {
-                    Logger.Warn("Uid not found id=" + id + " path=" + path);
-                    return null;
-                }
 
                 var date = Clock.Now.ToLocalTime();
 
