@@ -132,15 +132,15 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Tasks
             }
         }
 
-        private static (int status, DateTime date) GetStatus(DateTime date1, DateTime date2, int secondsRange)
+        private static (int status, DateTime date) GetStatus(DateTime lastWriteTime, DateTime now, int secondsRange)
         {
-            if (Math.Abs((date2 - date1).TotalSeconds) <= secondsRange)
+            if (Math.Abs((now - lastWriteTime).TotalSeconds) <= secondsRange)
             {
-                return (1, date1);
+                return (1, lastWriteTime);
             }
             else
             {
-                return (2, date2);
+                return (2, now);
             }
         }
 
