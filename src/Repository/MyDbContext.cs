@@ -15,7 +15,7 @@ namespace Braroro.Elvovia.TC.Omnia.InstationAdapter.Repository
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-           string connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + @databasePath + ";Persist Security Info=False;";
+           string connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + databasePath + ";Persist Security Info=False;";
            optionsBuilder.UseJet(connectionString);
         }
     }
